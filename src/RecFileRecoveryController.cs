@@ -11,7 +11,7 @@ using HAUtility;
 using HAUtility.Configuration;
 using HAUtility.DataDefinition;
 using log4net;
-using PipLibrary;
+using PipeLibrary;
 
 namespace HARecFileRecoveryService
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using HAUtility.Data;
 
 namespace HARecFileRecoveryService
 {
@@ -12,6 +11,7 @@ namespace HARecFileRecoveryService
         public int PORT;
 
         private ISocketListener iListner;
+        private Socket listener;
         
         public ManualResetEvent allDone = new ManualResetEvent(false);
 
@@ -22,6 +22,12 @@ namespace HARecFileRecoveryService
 
         public void Dispose()
         {
+            if (null != listener)
+            {
+                listener.Close();
+                listener = null;
+            }
+            allDone.Set();
         }
 
         public void Start(ISocketListener listner, int port)
@@ -45,7 +51,7 @@ namespace HARecFileRecoveryService
             IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, PORT);
 
 
-            Socket listener = new Socket( AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp );
+            listener = new Socket( AddressFamily.InterNetwork,SocketType.Stream, ProtocolType.Tcp );
             
             try
             {
@@ -76,7 +82,15 @@ namespace HARecFileRecoveryService
             allDone.Set();
 
 			Socket listener = (Socket)ar.AsyncState;
-            Socket handler = listener.EndAccept(ar);
+            Socket handler;
+            try
+            {
+                handler = listener.EndAccept(ar);
+            }
+            catch (Exception)
+            {
+                return;
+            }
     
             StateObject state = new StateObject();
             state.workSocket = handler;
