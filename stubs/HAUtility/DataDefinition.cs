@@ -37,11 +37,16 @@ namespace HAUtility.DataDefinition
 
         public RecFileInfo(RecFileTranslationData data)
         {
-            standbyName = data.standbyName;
-            activeName = data.activeName;
-            fileSize = data.fileSize;
-            err = data.err;
-            stateInfo = data.stateInfo;
+            CopyFrom(data);
+        }
+
+        protected void CopyFrom(RecFileInfo info)
+        {
+            standbyName = info.standbyName;
+            activeName = info.activeName;
+            fileSize = info.fileSize;
+            err = info.err;
+            stateInfo = info.stateInfo;
         }
     }
 
@@ -62,11 +67,7 @@ namespace HAUtility.DataDefinition
 
         public RecFileTranslationData(RecFileInfo info)
         {
-            standbyName = info.standbyName;
-            activeName = info.activeName;
-            fileSize = info.fileSize;
-            err = info.err;
-            stateInfo = info.stateInfo;
+            CopyFrom(info);
         }
 
         /// <summary>Copies everything but the chunk bytes, so the copy stays small.</summary>

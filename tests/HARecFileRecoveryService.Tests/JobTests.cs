@@ -35,17 +35,9 @@ namespace HARecFileRecoveryService.Tests
         }
     }
 
-    [Collection("Service")]
-    public class JobTests
+    public class JobTests : ServiceTest
     {
-        private readonly ServiceFixture fx;
-
-        public JobTests(ServiceFixture fx)
-        {
-            this.fx = fx;
-            Assert.True(Wait(fx.RecoveryDone, 60), "the active is not idle");
-            fx.ClearMessages();
-        }
+        public JobTests(ServiceFixture fx) : base(fx) { }
 
         [Fact]
         public void StandbyServesTheFilesOfAWindowInChunks()

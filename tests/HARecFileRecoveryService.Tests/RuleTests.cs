@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using HAUtility.DataDefinition;
 using Xunit;
 using static HARecFileRecoveryService.Tests.ServiceFixture;
@@ -13,17 +14,9 @@ namespace HARecFileRecoveryService.Tests
     [Serializable]
     public class Foreign { }
 
-    [Collection("Service")]
-    public class RuleTests
+    public class RuleTests : ServiceTest
     {
-        private readonly ServiceFixture fx;
-
-        public RuleTests(ServiceFixture fx)
-        {
-            this.fx = fx;
-            Assert.True(Wait(fx.RecoveryDone, 60), "the active is not idle");
-            fx.ClearMessages();
-        }
+        public RuleTests(ServiceFixture fx) : base(fx) { }
 
         private string[] Search(string from, string to)
         {
@@ -106,6 +99,29 @@ namespace HARecFileRecoveryService.Tests
             }
             Assert.True(Wait(fx.RecoveryDone, 30), "the window without files was not dropped");
             Assert.Equal(Err.ERR_NOTEXIST_FILES, UiFailures().Last());
+        }
+
+        [Fact]
+        public void WatchdogResumesAStalledTransfer()
+        {
+            string file = fx.MakeNmd("stall", "20200105", "CAM01_100500000", "20200105101000", 60 * 1024 * 1024);
+            fx.SetWindow("20200105100000000", "20200105102000000");
+            Assert.True(Wait(() => fx.Step == Step.RECFILE_TRANLATION, 30), "no transfer");
+            fx.FreezeStandby(true);
+            try
+            {
+                Thread.Sleep(SocketDef.TIMEOUT - 5000);
+                Assert.Equal(Step.RECFILE_TRANLATION, fx.Step);
+                Assert.True(Wait(() => fx.Step != Step.RECFILE_TRANLATION, 15), "the watchdog did not fire");
+                // Active and standby share this disk: the partial copy would be listed as a file of the window.
+                File.Delete(Recovered(file));
+            }
+            finally
+            {
+                fx.FreezeStandby(false);
+            }
+            Assert.True(Wait(fx.RecoveryDone, 90), "the recovery did not go on");
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Recovered(file)));
         }
 
         [Fact]

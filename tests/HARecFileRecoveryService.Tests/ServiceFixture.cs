@@ -182,12 +182,32 @@ namespace HARecFileRecoveryService.Tests
             return NiwPipe.Send(PIPE_NAME.HA_REC_FILE_RECOVERY_UI_TO_SERVICE_PIPE, ms.ToArray());
         }
 
+        /// <summary>Freezes (SIGSTOP) or thaws (SIGCONT) the standby process.</summary>
+        public void FreezeStandby(bool freeze)
+        {
+            Process.Start("kill", (freeze ? "-STOP " : "-CONT ") + standby.Id).WaitForExit();
+        }
+
         public void Dispose()
         {
             RecFileRecoveryController.Inst.Dispose();
             if (!standby.HasExited) standby.Kill();
             try { Directory.Delete(RecordFolder, true); } catch (IOException) { }
             try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>Each test starts with the active idle and no messages seen.</summary>
+    [Collection("Service")]
+    public abstract class ServiceTest
+    {
+        protected readonly ServiceFixture fx;
+
+        protected ServiceTest(ServiceFixture fx)
+        {
+            this.fx = fx;
+            Assert.True(ServiceFixture.Wait(fx.RecoveryDone, 60), "the active is not idle");
+            fx.ClearMessages();
         }
     }
 
