@@ -402,9 +402,14 @@ namespace HARecFileRecoveryService
 
         private void Action_RECFILE_TRANSLATION_RES(object data, string extra = null)
         {
-            // Chunk replies count only during RECFILE_TRANLATION.
+            // Chunk replies count only during RECFILE_TRANLATION. One that arrives after a stop or
+            // reset closes the open receive stream, as in Action_RECFILE_TRANSLATION_REQ.
             SchedulerStep step = GetStep();
-            if (SchedulerStep.RECFILE_TRANLATION != step) return;
+            if (SchedulerStep.RECFILE_TRANLATION != step)
+            {
+                if (SchedulerStep.RECFILE_REQ != step) RecvFileController.Inst.Init();
+                return;
+            }
 
             // Check
             if (null == data)

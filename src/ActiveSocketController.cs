@@ -109,6 +109,7 @@ namespace HARecFileRecoveryService
         public dele_ReceiveSocketSender GetReceiveSocketSenderFunc(SOKDET_RES_MSG msg)
         {
             dele_ReceiveSocketSender func = null;
+            if (receiveSocketSenderFunc == null) return func;
             receiveSocketSenderFunc.TryGetValue(msg, out func);
             return func;
         }

@@ -601,7 +601,7 @@ namespace HARecFileRecoveryService
             DriveInfo[] info = DriveInfo.GetDrives();
             foreach (DriveInfo d in info)
             {
-                if (d.IsReady || d.DriveType == DriveType.Fixed)
+                if (d.IsReady && d.DriveType == DriveType.Fixed)
                 {
                     ScanFoler(d.Name.Substring(0, 1), recovery.sDate, recovery.eDate, ref recFileList);
                 }
@@ -654,9 +654,9 @@ namespace HARecFileRecoveryService
             
             foreach (string s in vol)
             {
-                if (s.Trim() != "" && beAbleHDD(s))
+                if (s.Trim() != "" && beAbleHDD(s.Trim()))
                 {
-                    return s;
+                    return s.Trim();
                 }
             }
             return null;
@@ -701,15 +701,24 @@ namespace HARecFileRecoveryService
 
         public bool beAbleHDD(string drive)
         {
-            DriveInfo dInfo = new DriveInfo(drive);
-
-            if (dInfo == null)
+            try
             {
-                return false;
+                DriveInfo dInfo = new DriveInfo(drive);
+
+                if (dInfo == null)
+                {
+                    return false;
+                }
+
+                if (dInfo.TotalFreeSpace < this._recoveryConfigHandler.MIN_HARD_SPACE)
+                {
+                    return false;
+                }
             }
-
-            if (dInfo.TotalFreeSpace < this._recoveryConfigHandler.MIN_HARD_SPACE)
+            catch (Exception e)
             {
+                string print = "(" + drive + ")" + e.Message;
+                LOG.Debug("[HARecFileRecovery][RecFileManager][beAbleHDD] Exception : " + print);
                 return false;
             }
 

@@ -701,11 +701,13 @@ namespace HARecFileRecoveryService
             try
             {
                 binFormatter = new BinaryFormatter();
+                binFormatter.Binder = new SocketData.SocketDataBinder();
                 memstream = new MemoryStream(Buffer);
                 _receivedMessage = binFormatter.Deserialize(memstream) as REDIS_MESSAGE;
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LOG.Debug("[RecFileRecoveryController][OnReceiveRedisMessage] Fail : " + e.Message);
                 return;
             }
             if (null != _receivedMessage)

@@ -100,6 +100,8 @@ namespace HARecFileRecoveryService
             }
             else
             {
+                RedisVisitorDispose();
+
                 redisVisitor = new RedisVisitor(host, port);
             }
         }
@@ -177,7 +179,7 @@ namespace HARecFileRecoveryService
             {
                 RedisPublisherInit();
             }
-            else if (ModuleStatus.Stop != redisPublisher.GetStatus && ModuleStatus.Run != redisPublisher.GetStatus)
+            else if (ModuleStatus.Stop != redisPublisher.GetStatus && ModuleStatus.Run != redisPublisher.GetStatus && ModuleStatus.Disposed != redisPublisher.GetStatus)
             {
                 if (RefreshHost())
                 {
@@ -306,8 +308,9 @@ namespace HARecFileRecoveryService
             {
                 result = redisVisitor.Get(configuration.ClientAddress, key);
             }
-            catch
+            catch (Exception e)
             {
+                LOG.Debug("[RedisHandler][Get] Fail - " + key + " : " + e.Message);
                 result = null;
             }
             return result;
@@ -331,8 +334,9 @@ namespace HARecFileRecoveryService
             {
                 result = redisVisitor.Get(ip, key);
             }
-            catch
+            catch (Exception e)
             {
+                LOG.Debug("[RedisHandler][Get] Fail - " + ip + " " + key + " : " + e.Message);
                 result = null;
             }
             return result;

@@ -68,7 +68,7 @@ namespace HARecFileRecoveryService
             return Value;
         }
 
-        private sealed class SocketDataBinder : SerializationBinder
+        internal sealed class SocketDataBinder : SerializationBinder
         {
             private static readonly string[] allowedAssemblies = { "mscorlib", "HAUtility", typeof(SocketData).Assembly.GetName().Name };
 

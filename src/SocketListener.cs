@@ -105,7 +105,16 @@ namespace HARecFileRecoveryService
 
             Socket handler = state.workSocket;
 
-            int bytesRead = handler.EndReceive(ar);
+            int bytesRead;
+            try
+            {
+                bytesRead = handler.EndReceive(ar);
+            }
+            catch (Exception)
+            {
+                handler.Close();
+                return;
+            }
 
             if (bytesRead > 0)
             {
@@ -116,7 +125,7 @@ namespace HARecFileRecoveryService
             }
             else
             {
-                handler.BeginReceive(state.buffer, 0, state.buffer.Length, 0, new AsyncCallback(ReadCallback), state);
+                handler.Close();
 			}
         }
 

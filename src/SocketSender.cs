@@ -55,7 +55,7 @@ namespace HARecFileRecoveryService
         /// </summary>
         private void DisConnect()
         {
-            sender.Shutdown(SocketShutdown.Both);
+            if (sender.Connected) sender.Shutdown(SocketShutdown.Both);
             sender.Close();
 
             sender = null;
@@ -84,9 +84,9 @@ namespace HARecFileRecoveryService
         }
 
         /// <summary>
-        /// Connect, send and start one asynchronous receive, stopping at the first failure. A null
-        /// or empty result only means the receive was started; the reply reaches the listener later
-        /// through ReadCallback.
+        /// Connect, send and start one asynchronous receive, stopping at the first failure, where
+        /// the socket is closed. A null or empty result only means the receive was started; the
+        /// reply reaches the listener later through ReadCallback, which then closes the socket.
         /// </summary>
         public string Send(string IP, int Port, SocketData data)
         {
@@ -95,6 +95,7 @@ namespace HARecFileRecoveryService
             strRes = Connect(IP, Port);
             if (false == string.IsNullOrEmpty(strRes))
             {
+                DisConnect();
                 return strRes;
             }
 
@@ -103,6 +104,7 @@ namespace HARecFileRecoveryService
 
             if (false == string.IsNullOrEmpty(strRes))
             {
+                DisConnect();
                 return strRes;
             }
 
@@ -120,6 +122,7 @@ namespace HARecFileRecoveryService
             catch (Exception e)
             {
                 LOG.Error("[HARecFileRecovery][ActiveSocket][BeginReceive] Fail : " + e.ToString());
+                DisConnect();
                 return e.ToString();
             }
             return strRes;
@@ -127,8 +130,8 @@ namespace HARecFileRecoveryService
 
         /// <summary>
         /// Each read appends at offset sumLength, so the buffer fills up across several callbacks.
-        /// After a failed EndReceive, read stays 0, so the else branch notifies the listener a
-        /// second time.
+        /// The listener is notified once, when the peer closes (sumLength is what arrived) or a
+        /// receive fails (sumLength 0), and the socket is closed after it.
         /// </summary>
         private void ReadCallback(IAsyncResult ar)
         {
@@ -148,6 +151,8 @@ namespace HARecFileRecoveryService
                     stateObject.sumLength = 0;
                     iListner.OnReceiveSocketSender(stateObject);
                 }
+                DisConnect();
+                return;
             }
 
             if (read > 0)
@@ -178,15 +183,16 @@ namespace HARecFileRecoveryService
                         stateObject.sumLength = 0;
                         iListner.OnReceiveSocketSender(stateObject);
                     }
+                    DisConnect();
                 }
             }
             else
             {
                 if (iListner != null)
                 {
-                    stateObject.sumLength = 0;
                     iListner.OnReceiveSocketSender(stateObject);
                 }
+                DisConnect();
             }
         }
     }

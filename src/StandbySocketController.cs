@@ -40,7 +40,7 @@ namespace HARecFileRecoveryService
 
         /// <summary>
         /// Listening starts before the dispatch table exists, so a message that arrives in between
-        /// reaches GetReceiveSocketListenerFunc while receiveSocketListenerFunc is still null.
+        /// finds no function and is dropped.
         /// </summary>
         public StandbySocketController() : base()
         {
@@ -54,8 +54,8 @@ namespace HARecFileRecoveryService
         #region Workflow    
         /// <summary>
         /// Closes the reply socket before the listener so that no reply goes out after listening
-        /// stops. The dispatch table becomes null, so calls that arrive afterwards throw in
-        /// GetReceiveSocketListenerFunc.
+        /// stops; SendCallback may have closed it already. The dispatch table becomes null, so
+        /// messages that arrive afterwards find no function and are dropped.
         /// </summary>
         public override void Dispose()
         {
@@ -63,7 +63,13 @@ namespace HARecFileRecoveryService
 
             if (null != workSocket)
             {
-                workSocket.Shutdown(SocketShutdown.Both);
+                try
+                {
+                    workSocket.Shutdown(SocketShutdown.Both);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
                 workSocket.Close();
                 workSocket.Dispose();
                 workSocket = null;
@@ -175,12 +181,13 @@ namespace HARecFileRecoveryService
         #region EventFunction dictionary
 
         /// <summary>
-        /// TryGetValue leaves retvalue null for an unknown command, so the caller only has to check
-        /// for null.
+        /// TryGetValue leaves retvalue null for an unknown command, and so does a table that Dispose
+        /// has cleared, so the caller only has to check for null.
         /// </summary>
         public dele_ReceiveSocketListener GetReceiveSocketListenerFunc(SOKDET_REQ_MSG msg)
         {
             dele_ReceiveSocketListener retvalue = null;
+            if (null == receiveSocketListenerFunc) return retvalue;
             receiveSocketListenerFunc.TryGetValue(msg, out retvalue);
             return retvalue;
         }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Reflection;
 using System.Threading;
 using HAUtility.DataDefinition;
@@ -16,12 +18,14 @@ namespace HARecFileRecoveryService.Tests
     {
         private readonly ManualResetEvent done = new ManualResetEvent(false);
         private SocketData data;
+        private long length;
 
         public void OnReceiveSocketListener(StateObject stateObject) { }
 
         public void OnReceiveSocketSender(StateObject stateObject)
         {
             data = SocketData.Deserialize(stateObject.buffer);
+            length = stateObject.sumLength;
             done.Set();
         }
 
@@ -31,6 +35,7 @@ namespace HARecFileRecoveryService.Tests
             Assert.True(string.IsNullOrEmpty(new SocketSender(reply).Send(StandbyIp, SocketDef.PORT_SOCKET_ACTIVETOSTANDBY, new SocketData((byte)cmd, request))));
             Assert.True(reply.done.WaitOne(10000), "no answer to " + cmd);
             Assert.Equal((byte)cmd, reply.data.command);
+            Assert.True(reply.length > 0, "the answer to " + cmd + " was handed on as nothing");
             return reply.data;
         }
     }
@@ -66,6 +71,18 @@ namespace HARecFileRecoveryService.Tests
 
             Reply.Request(SocketController.SOKDET_REQ_MSG.REQ_RECFILE_SUCCESS, info);
             Assert.Equal("Ready", (string)fx.Redis.HashGet(StandbyIp, "RECOVERY_STATUS"));
+        }
+
+        [Fact]
+        public void StandbyClosesAConnectionThatEndsBeforeARequest()
+        {
+            int fds = fx.StandbyFds();
+            using (new TcpClient(StandbyIp, SocketDef.PORT_SOCKET_ACTIVETOSTANDBY)) { }
+            Assert.True(Wait(() => fx.StandbyFds() <= fds, 5), "the standby holds connections that ended");
+
+            RecFileInfoList list = (RecFileInfoList)Reply.Request(SocketController.SOKDET_REQ_MSG.REQ_RECFILES_INFO_REQ,
+                new RecoveryInfo { ip = StandbyIp, sDate = "20200101000000000", eDate = "20200101000100000" }).data;
+            Assert.NotEqual(StateInfo.state.STOP, list.stateInfo);
         }
 
         [Fact]
@@ -150,6 +167,13 @@ namespace HARecFileRecoveryService.Tests
 
             Assert.True(fx.HAServer.Command("enable " + ActiveIp));
             Assert.True(Wait(() => fx.Step == Step.IDLE, 10));
+
+            MemoryStream foreign = new MemoryStream();
+            new BinaryFormatter().Serialize(foreign, new Foreign());
+            Foreign.Built = false;
+            typeof(RecFileRecoveryController).GetMethod("OnReceiveRedisMessage", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(RecFileRecoveryController.Inst, new object[] { foreign.ToArray(), (int)foreign.Length });
+            Assert.False(Foreign.Built, "a message of a foreign type was built");
         }
 
         [Fact]
@@ -171,6 +195,28 @@ namespace HARecFileRecoveryService.Tests
             Assert.True(Wait(() => mode() == HAClientState.ACTIVE, 15));
             fx.SendUi(UiType.RECFILERECOVERY_PMESSAGE_STATUS_SCHEDULE_START);
             Assert.True(Wait(() => fx.Step == Step.IDLE, 10));
+        }
+
+        [Fact]
+        public void StandbyTurnedActiveLetsGoOfItsPort()
+        {
+            RecoveryInfo window = new RecoveryInfo { ip = StandbyIp, sDate = "20200101000000000", eDate = "20200101000100000" };
+            Func<bool> serves = () => ((RecFileInfoList)Reply.Request(SocketController.SOKDET_REQ_MSG.REQ_RECFILES_INFO_REQ, window).data).stateInfo != StateInfo.state.STOP;
+            Assert.True(serves());
+            string config = Path.Combine(fx.StandbyHome, HAUtility.HAEnvironment.CLIENT_CONFIGURATION_FILE_NAME);
+            string text = File.ReadAllText(config);
+            try
+            {
+                File.WriteAllText(config, text.Replace("IsActive=false", "IsActive=true"));
+                Assert.True(Wait(() => !StandbyListens(), 15), "the standby still listens");
+            }
+            finally
+            {
+                File.WriteAllText(config, text);
+            }
+            Assert.True(Wait(StandbyListens, 15), "the standby does not listen again");
+            Assert.True(fx.HAServer.Command("enable " + StandbyIp));
+            Assert.True(Wait(serves, 10), "the standby does not serve again");
         }
     }
 }

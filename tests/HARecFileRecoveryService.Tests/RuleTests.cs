@@ -12,7 +12,13 @@ using Err = HARecFileRecoveryService.HARecFileRecoveryServiceErrorString;
 namespace HARecFileRecoveryService.Tests
 {
     [Serializable]
-    public class Foreign { }
+    public class Foreign
+    {
+        public static bool Built;
+
+        [System.Runtime.Serialization.OnDeserialized]
+        private void Done(System.Runtime.Serialization.StreamingContext context) { Built = true; }
+    }
 
     public class RuleTests : ServiceTest
     {
@@ -49,6 +55,16 @@ namespace HARecFileRecoveryService.Tests
         public void SavingNameTakesRecIdOnADriveWithRoom()
         {
             Assert.Equal("/:/F/cam/20200101/RAM01_100000000.nmd", RecFileManager.Inst.GetSavingFullName("/:/F/cam/20200101/CAM01_100000000.nmd"));
+            string msInfo = File.ReadAllText(HAUtility.HAEnvironment.PATH_MSINFO);
+            try
+            {
+                File.WriteAllText(HAUtility.HAEnvironment.PATH_MSINFO, "[Record]\nRecoveryDrive=Q,/\n");
+                Assert.Equal("/:/F/cam/20200101/RAM01_100000000.nmd", RecFileManager.Inst.GetSavingFullName("/:/F/cam/20200101/CAM01_100000000.nmd"));
+            }
+            finally
+            {
+                File.WriteAllText(HAUtility.HAEnvironment.PATH_MSINFO, msInfo);
+            }
 
             RecoveryConfigurationHandler config = RecoveryConfigurationHandler.GetInstance();
             long room = config.MIN_HARD_SPACE;

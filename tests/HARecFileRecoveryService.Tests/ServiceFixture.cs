@@ -182,6 +182,24 @@ namespace HARecFileRecoveryService.Tests
             return NiwPipe.Send(PIPE_NAME.HA_REC_FILE_RECOVERY_UI_TO_SERVICE_PIPE, ms.ToArray());
         }
 
+        public int StandbyFds()
+        {
+            return Directory.GetFileSystemEntries("/proc/" + standby.Id + "/fd").Length;
+        }
+
+        /// <summary>Whether the standby takes a connection on its port.</summary>
+        public static bool StandbyListens()
+        {
+            try
+            {
+                using (new TcpClient(StandbyIp, SocketDef.PORT_SOCKET_ACTIVETOSTANDBY)) return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         /// <summary>Freezes (SIGSTOP) or thaws (SIGCONT) the standby process.</summary>
         public void FreezeStandby(bool freeze)
         {
