@@ -38,6 +38,13 @@ namespace HARecFileRecoveryService.Tests
             Assert.True(reply.length > 0, "the answer to " + cmd + " was handed on as nothing");
             return reply.data;
         }
+
+        /// <summary>Whether the standby answers a list request with anything but STOP.</summary>
+        public static bool StandbyServes()
+        {
+            RecoveryInfo window = new RecoveryInfo { ip = StandbyIp, sDate = "20200101000000000", eDate = "20200101000100000" };
+            return ((RecFileInfoList)Request(SocketController.SOKDET_REQ_MSG.REQ_RECFILES_INFO_REQ, window).data).stateInfo != StateInfo.state.STOP;
+        }
     }
 
     public class JobTests : ServiceTest
@@ -79,10 +86,7 @@ namespace HARecFileRecoveryService.Tests
             int fds = fx.StandbyFds();
             using (new TcpClient(StandbyIp, SocketDef.PORT_SOCKET_ACTIVETOSTANDBY)) { }
             Assert.True(Wait(() => fx.StandbyFds() <= fds, 5), "the standby holds connections that ended");
-
-            RecFileInfoList list = (RecFileInfoList)Reply.Request(SocketController.SOKDET_REQ_MSG.REQ_RECFILES_INFO_REQ,
-                new RecoveryInfo { ip = StandbyIp, sDate = "20200101000000000", eDate = "20200101000100000" }).data;
-            Assert.NotEqual(StateInfo.state.STOP, list.stateInfo);
+            Assert.True(Reply.StandbyServes());
         }
 
         [Fact]
@@ -200,9 +204,7 @@ namespace HARecFileRecoveryService.Tests
         [Fact]
         public void StandbyTurnedActiveLetsGoOfItsPort()
         {
-            RecoveryInfo window = new RecoveryInfo { ip = StandbyIp, sDate = "20200101000000000", eDate = "20200101000100000" };
-            Func<bool> serves = () => ((RecFileInfoList)Reply.Request(SocketController.SOKDET_REQ_MSG.REQ_RECFILES_INFO_REQ, window).data).stateInfo != StateInfo.state.STOP;
-            Assert.True(serves());
+            Assert.True(Reply.StandbyServes());
             string config = Path.Combine(fx.StandbyHome, HAUtility.HAEnvironment.CLIENT_CONFIGURATION_FILE_NAME);
             string text = File.ReadAllText(config);
             try
@@ -216,7 +218,7 @@ namespace HARecFileRecoveryService.Tests
             }
             Assert.True(Wait(StandbyListens, 15), "the standby does not listen again");
             Assert.True(fx.HAServer.Command("enable " + StandbyIp));
-            Assert.True(Wait(serves, 10), "the standby does not serve again");
+            Assert.True(Wait(Reply.StandbyServes, 10), "the standby does not serve again");
         }
     }
 }
