@@ -17,7 +17,7 @@ namespace HARecFileRecoveryService
         /// </summary>
         public ActiveClientScheduler()
         {
-            mode = HAClientState.HA_CLIENT_STATE_ACTIVE;
+            mode = HAClientState.ACTIVE;
             createStepFunctionDictionary();
             createActionFunctionDictionary();
             createErrorActionFunctionDictionary();

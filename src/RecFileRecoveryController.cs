@@ -620,7 +620,7 @@ namespace HARecFileRecoveryService
             _sendMessage.SetMessage(message);
 
             PipeErrCode result = pipeHandler.Send(_sendMessage,reTry);
-            if (result != PipeErrCode.RESULT_SUCCESS)
+            if (result != PipeErrCode.SUCCESS)
             {
                 LOG.Error("[RecFileRecoveryController][UpdateHAClientUi] Send Fail : " + result + "(" + _sendMessage.GetMessageType() + ")");
             }

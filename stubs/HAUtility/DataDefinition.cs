@@ -9,10 +9,8 @@ namespace HAUtility.DataDefinition
 {
     public enum HAClientState
     {
-        HA_CLIENT_STATE_ACTIVE = 0,
-        HA_CLIENT_STATE_STANDBY,
-        ACTIVE = HA_CLIENT_STATE_ACTIVE,
-        STANDBY = HA_CLIENT_STATE_STANDBY
+        ACTIVE = 0,
+        STANDBY
     }
 
     public class StateInfo

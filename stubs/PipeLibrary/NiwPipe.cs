@@ -10,7 +10,6 @@ namespace PipeLibrary
     public enum PipeErrCode
     {
         SUCCESS = 0,
-        RESULT_SUCCESS = SUCCESS,
         ERR_CONNECT,
         ERR_WRITE
     }
