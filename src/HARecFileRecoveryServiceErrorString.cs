@@ -20,13 +20,13 @@ namespace HARecFileRecoveryService
     }
 
     /// <summary>
-    /// Codes sent as the message of an HA_EVENT_RECOVERY_COMMON_FAIL event.
+    /// Codes sent, as numbers, as the message of an HA_EVENT_RECOVERY_COMMON_FAIL event.
     /// </summary>
-    public class HARecFileRecoveryServiceCommonErrorCode
+    public enum HARecFileRecoveryServiceCommonErrorCode
     {
-        public const int ERRCODE_COMMON_NOTEXIST_DRIVE = 1;
-        public const int ERRCODE_COMMON_FILE_OPEN = 2;
-        public const int ERRCODE_COMMON_FILE_DELETE = 3;
-        public const int ERRCODE_COMMON_FILE_CREATE = 4;
+        ERRCODE_COMMON_NOTEXIST_DRIVE = 1,
+        ERRCODE_COMMON_FILE_OPEN,
+        ERRCODE_COMMON_FILE_DELETE,
+        ERRCODE_COMMON_FILE_CREATE
     }
 }

@@ -639,8 +639,7 @@ namespace HARecFileRecoveryService
             }
             else if (String.Compare(HAEnvironment.HA_EVENT_RECOVERY_COMMON_FAIL, messge.type, true) == 0)
             {
-                int cmdString = HARecFileRecoveryServiceCommonErrorCode.ERRCODE_COMMON_NOTEXIST_DRIVE;
-                if (String.Compare(cmdString.ToString(), messge.message, true) == 0)
+                if (String.Compare(((int)HARecFileRecoveryServiceCommonErrorCode.ERRCODE_COMMON_NOTEXIST_DRIVE).ToString(), messge.message, true) == 0)
                 {
                     if (String.Compare(prevSSM_MESSAGE, messge.type, true) == 0)
                     {
