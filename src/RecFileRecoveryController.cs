@@ -350,10 +350,8 @@ namespace HARecFileRecoveryService
 
         public void Action_RECFILE_RES(object data, string extra = null)
         {
-            RecFileInfo recFileInfo = (RecFileInfo)data;
-
             // PIPE SEND
-            UpdateHAClientUi(RECFILERECOVERY_PIPE_MESSAGE_TYPE.RECFILERECOVERY_PMESSAGE_RECFILE_RESPONSE, recFileInfo);
+            UpdateHAClientUi(RECFILERECOVERY_PIPE_MESSAGE_TYPE.RECFILERECOVERY_PMESSAGE_RECFILE_RESPONSE, data);
         }
 
         public void Action_RECFILE_TRANSLATION_REQ(object data, string extra = null)

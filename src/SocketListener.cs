@@ -99,8 +99,6 @@ namespace HARecFileRecoveryService
 
         public void ReadCallback(IAsyncResult ar)
         {
-			string content = String.Empty;
-
 			StateObject state = (StateObject)ar.AsyncState;
 
             Socket handler = state.workSocket;
@@ -152,7 +150,7 @@ namespace HARecFileRecoveryService
             {
                 Socket handler = (Socket)ar.AsyncState;
 
-                int bytesSent = handler.EndSend(ar);
+                handler.EndSend(ar);
 
                 handler.Shutdown(SocketShutdown.Both);
                 handler.Close();
