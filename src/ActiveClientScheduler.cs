@@ -68,9 +68,9 @@ namespace HARecFileRecoveryService
 
         public override void SchedulerStop()
         {
-            // Due time and period of -1 disable the timer without disposing it, so SchedulerStart
-            // can re-arm it.
-            timerRecoverySchedule.Change(-1, -1);
+            // Due time and period of Timeout.Infinite disable the timer without disposing it, so
+            // SchedulerStart can re-arm it.
+            timerRecoverySchedule.Change(Timeout.Infinite, Timeout.Infinite);
         }
 
         // Step -------------------------------

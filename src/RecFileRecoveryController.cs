@@ -876,7 +876,7 @@ namespace HARecFileRecoveryService
                 LOG.Debug("[IsBusyStandby] Recovery State : " + recoveryState);
             }
 
-            string idleState = RecoveryScheduler.WebStep[1].ToString();
+            string idleState = RecoveryScheduler.WebStep[(int)RecoveryScheduler.SchedulerStep.IDLE];
             if (String.Compare(recoveryState, idleState, true) != 0)
             {
                 return true;
