@@ -459,11 +459,11 @@ namespace HARecFileRecoveryService
                 }
 
                 // Make Next Info
-                RecFileTranslationData rsqTransData = new RecFileTranslationData(transData);
-                rsqTransData.buffSize = 0;
-                rsqTransData.buffIndex++;
+                RecFileTranslationData nextTransData = new RecFileTranslationData(transData);
+                nextTransData.buffSize = 0;
+                nextTransData.buffIndex++;
 
-                RecFileRecoveryController.Inst.ACTION(SchedulerAction.RECFILE_TRANSLATION_REQ, rsqTransData);
+                RecFileRecoveryController.Inst.ACTION(SchedulerAction.RECFILE_TRANSLATION_REQ, nextTransData);
             }
             else
             {

@@ -619,8 +619,8 @@ namespace HARecFileRecoveryService
 
             string fullPath = "c" + restPath;
 
-            string upperDir = Path.GetFileName(fullPath);
-            string changedStr = fullPath.Replace(upperDir, "list.nme");
+            string fileName = Path.GetFileName(fullPath);
+            string changedStr = fullPath.Replace(fileName, "list.nme");
             return changedStr;
 
         }
