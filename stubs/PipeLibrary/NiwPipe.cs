@@ -26,11 +26,13 @@ namespace PipeLibrary
 
         private const int CONNECT_TIMEOUT = 50;
         private readonly string name;
+        private readonly int maxInstances;
 
         /// <summary>Serves the named pipe on a background thread, unless isClient.</summary>
         public NiwPipe(string name, bool isClient, int maxInstances)
         {
             this.name = name;
+            this.maxInstances = maxInstances;
             if (isClient) return;
             Thread server = new Thread(Serve);
             server.IsBackground = true;
@@ -39,13 +41,17 @@ namespace PipeLibrary
 
         private void Serve()
         {
+            NamedPipeServerStream next = new NamedPipeServerStream(name, PipeDirection.In, maxInstances);
             while (true)
             {
                 byte[] message;
-                using (NamedPipeServerStream pipe = new NamedPipeServerStream(name, PipeDirection.In))
+                using (NamedPipeServerStream pipe = next)
                 using (MemoryStream ms = new MemoryStream())
                 {
                     pipe.WaitForConnection();
+                    // The next instance listens before this one closes, so a client that connects
+                    // in between is served instead of dropped.
+                    next = new NamedPipeServerStream(name, PipeDirection.In, maxInstances);
                     try { pipe.CopyTo(ms); }
                     catch (IOException) { continue; }
                     message = ms.ToArray();
